@@ -97,6 +97,7 @@ public sealed partial class JanelaPrincipal : Window
     public JanelaPrincipal(string? arquivoInicial)
     {
         this.InitializeComponent();
+        trvPastas.ItemTemplate = CriarModeloItemArvore();
 
         _arquivoInicial = arquivoInicial;
 
@@ -151,7 +152,7 @@ public sealed partial class JanelaPrincipal : Window
             this.SelecionarNaArvore(_arquivoInicial);
         }
 
-        await this.InicializarWebViewsAsync();
+        await this.IniciarWebViewsAsync();
     }
 
     private void AjustarTamanhoJanela()
@@ -239,7 +240,7 @@ public sealed partial class JanelaPrincipal : Window
 
     private static string VersaoWindowsAppSdk()
     {
-        return "2.5.1";
+        return "2.7.0";
     }
 
     private static string VersaoWebView2()
@@ -310,7 +311,7 @@ public sealed partial class JanelaPrincipal : Window
     private sealed record EstadoEditor(bool Modificado, bool Vazio);
 
     // Uma entrada por arquivo aberto.
-    private sealed record EntradaHistorico(string Caminho, string Texto);
+    private sealed record EntradaHistorico(string? Caminho, string? Texto = null);
 
     /// <summary>
     /// Editor text paired with an integer version number.

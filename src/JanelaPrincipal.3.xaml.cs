@@ -10,6 +10,7 @@ using System.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Markup;
+using Microsoft.UI.Xaml.Media;
 using Microsoft.Web.WebView2.Core;
 
 namespace MarkdownEditor;
@@ -116,4 +117,25 @@ public sealed partial class JanelaPrincipal : Window
     /// <summary>Rola a árvore até deixar o nó visível.</summary>
     private void RolarAteNo(TreeViewNode no)
         => (trvPastas.ContainerFromNode(no) as UIElement)?.StartBringIntoView();
+
+    /// <summary>O elemento do tipo pedido que contém o elemento dado na árvore visual, ele mesmo incluído.</summary>
+    private static T? AncestralDoTipo<T>(DependencyObject? elemento) where T : DependencyObject
+    {
+        // Walks up parent by parent; null when the root is passed without a match.
+        while (elemento is not null and not T)
+            elemento = VisualTreeHelper.GetParent(elemento);
+        return elemento as T;
+    }
+
+    /// <summary>O primeiro elemento do tipo pedido dentro do elemento dado, em profundidade.</summary>
+    private static T? DescendenteDoTipo<T>(DependencyObject elemento) where T : DependencyObject
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(elemento); i++)
+        {
+            var filho = VisualTreeHelper.GetChild(elemento, i);
+            if ((filho as T ?? DescendenteDoTipo<T>(filho)) is { } encontrado)
+                return encontrado;
+        }
+        return null;
+    }
 }

@@ -57,6 +57,7 @@ public sealed partial class JanelaPrincipal : Window
             // Everything from here to Navigate applies to the preview core only. The editor core,
             // already created by WhenAll above, is configured elsewhere.
             CoreWebView2 webView = wvwPreview.CoreWebView2;
+            _navegador = webView;
             ConfigurarSeguranca(webView.Settings);
             webView.SetVirtualHostNameToFolderMapping(
                 HostPreview,
@@ -289,16 +290,9 @@ public sealed partial class JanelaPrincipal : Window
                 CloseButtonText = Textos.Obter("Ok"),
                 DefaultButton = ContentDialogButton.Close
             };
-            // Setting Cancel keeps the dialog open after copying, so only the close button
-            // dismisses it. Flush makes the copied text remain available after the app exits.
-            dialog.PrimaryButtonClick += (_, e) =>
-            {
-                var dados = new DataPackage();
-                dados.SetText(texto.ToString());
-                Clipboard.SetContent(dados);
-                Clipboard.Flush();
-                e.Cancel = true;
-            };
+            // CopiarInformacoesSobre keeps the dialog open after copying, so only the close button
+            // dismisses it.
+            dialog.PrimaryButtonClick += (d, e) => CopiarInformacoesSobre(d, e, texto);
             await dialog.ShowAsync();
         }
         finally

@@ -263,7 +263,7 @@ public sealed partial class JanelaPrincipal : Window
 
         try
         {
-            await _navegador!.ExecuteScriptAsync($"aplicarIdioma({JsonSerializer.Serialize(Textos.IdiomaAtual)}, {JsonSerializer.Serialize(Textos.Obter("TituloPreview"))});");
+            await AplicarIdiomaPreviewAsync();
         }
         catch (Exception excecao) when (excecao is InvalidOperationException or COMException)
         {
@@ -433,86 +433,6 @@ public sealed partial class JanelaPrincipal : Window
 
         await RecarregarNoEditorAsync(texto, codificacao);
         await RenderizarPreservandoRolagemAsync(texto, Path.GetFileName(caminho));
-    }
-
-    /// <summary>
-    /// The preview body is cleared only when the deleted file is still the current one. The
-    /// warning, the cleared selection and the empty editor follow in either case.
-    /// </summary>
-    private async Task TratarArquivoExcluidoAsync(string caminho)
-    {
-        if (_arquivoAtual is not null && string.Equals(caminho, _arquivoAtual, StringComparison.OrdinalIgnoreCase) && _previewPronto && _navegador is not null)
-        {
-            try
-            {
-                await _navegador.ExecuteScriptAsync("document.getElementById('principal').innerHTML = '';");
-            }
-            catch (Exception excecao) when (excecao is InvalidOperationException or COMException)
-            {
-            }
-        }
-
-        await AvisarAsync(Textos.Formatar("ArquivoRemovido", Path.GetFileName(caminho)));
-        LimparSelecaoArvore();
-        DefinirArquivoAtual(null);
-        try
-        {
-            await CarregarNoEditorAsync(string.Empty, null, null);
-        }
-        catch (Exception excecao) when (excecao is InvalidOperationException or COMException)
-        {
-        }
-    }
-
-    /// <summary>
-    /// Creates both WebView2 controls. The preview gets an environment whose user data folder is
-    /// the app's wwwroot folder, and the editor gets one in a temp folder. Handlers are attached
-    /// before each Navigate call so the first NavigationCompleted is seen.
-    /// </summary>
-    private async Task InicializarWebViewsAsync()
-    {
-        if (!WebView2Instalado())
-        {
-            _ = await MostrarAvisoAsync(Textos.Formatar("WebView2NaoInstalado", UrlAtualizacaoWebView2));
-            return;
-        }
-
-        try
-        {
-            string pasta = PastaWwwroot();
-            string usuario = Path.Combine(Path.GetTempPath(), "MarkdownEditor.WebView2");
-            CoreWebView2Environment previa = await CoreWebView2Environment.CreateWithOptionsAsync(null, pasta, null);
-            await grdPreview.EnsureCoreWebView2Async(previa);
-            _navegador = grdPreview.CoreWebView2;
-            ConfigurarSeguranca(_navegador.Settings);
-            // Sends every image request from the preview through
-            // CoreWebView2_WebResourceRequested, which serves files from disk or answers 404.
-            _navegador.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.Image);
-            _navegador.NavigationCompleted += CoreWebView2_NavigationCompleted;
-            _navegador.WebMessageReceived += CoreWebView2_WebMessageReceived;
-            _navegador.WebResourceRequested += CoreWebView2_WebResourceRequested;
-            _navegador.ContextMenuRequested += CoreWebView2_ContextMenuRequested;
-            _navegador.NavigationStarting += (_, e) => PermitirSomente(e, PaginaPreview);
-            _navegador.Navigate(PaginaPreview);
-
-            CoreWebView2Environment ambienteEditor = await CoreWebView2Environment.CreateWithOptionsAsync(null, usuario, null);
-            await grdEditor.EnsureCoreWebView2Async(ambienteEditor);
-            _editor = grdEditor.CoreWebView2;
-            ConfigurarSeguranca(_editor.Settings);
-            _editor.NavigationStarting += (_, e) => PermitirSomente(e, PaginaEditor);
-            // The editor only becomes usable, through _editorPronto, once its page has loaded; its
-            // lang attribute is set at that point.
-            _editor.NavigationCompleted += async (_, _) =>
-            {
-                _editorPronto = true;
-                await ExecutarNoEditorAsync($"document.documentElement.lang = {Js(Textos.IdiomaAtual)};");
-            };
-            _editor.Navigate(PaginaEditor);
-        }
-        catch (COMException excecao)
-        {
-            _ = await MostrarAvisoAsync(Textos.Formatar("WebView2NaoInstalado", excecao.Message));
-        }
     }
 
     /// <summary>
@@ -916,9 +836,9 @@ public sealed partial class JanelaPrincipal : Window
         (string textoAbrir, string textoCopiarCaminho, string textoCopiarNome) = TextosMenu(item?.EhArquivo ?? true);
 
         e.MenuItems.Add(ambiente.CreateContextMenuItem(string.Empty, null, CoreWebView2ContextMenuItemKind.Separator));
-        e.MenuItems.Add(ItemMenu(ambiente, textoAbrir, AbrirLocalAsync));
-        e.MenuItems.Add(ItemMenu(ambiente, textoCopiarCaminho, CopiarCaminhoAsync));
-        e.MenuItems.Add(ItemMenu(ambiente, textoCopiarNome, CopiarNomeAsync));
+        e.MenuItems.Add(CriarItemMenuContexto(ambiente, item, textoAbrir, AbrirLocalAsync));
+        e.MenuItems.Add(CriarItemMenuContexto(ambiente, item, textoCopiarCaminho, CopiarCaminhoAsync));
+        e.MenuItems.Add(CriarItemMenuContexto(ambiente, item, textoCopiarNome, CopiarNomeAsync));
     }
 
     /// <summary>
@@ -957,7 +877,7 @@ public sealed partial class JanelaPrincipal : Window
     /// </summary>
     private async void grdRaiz_Drop(object sender, DragEventArgs e)
     {
-        Windows.ApplicationModel.DataTransfer.DragOperationDeferral adiamento = e.GetDeferral();
+        DragOperationDeferral adiamento = e.GetDeferral();
         try
         {
             if (!e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems))
@@ -1057,6 +977,17 @@ public sealed partial class JanelaPrincipal : Window
     }
 
     /// <summary>
+    /// A file chosen on the preview page is trusted only when its path is fully qualified, local
+    /// and names an existing file; a network (UNC) path is not, as AbrirLinkAsync warns for those.
+    /// </summary>
+    private static bool EhEntradaConfiavel(string caminho)
+    {
+        return Path.IsPathFullyQualified(caminho)
+            && !caminho.StartsWith(@"\\", StringComparison.Ordinal)
+            && File.Exists(caminho);
+    }
+
+    /// <summary>
     /// The file is read before anything changes, so a read error leaves the current file untouched.
     /// DefinirArquivoAtual must run before rendering because ScriptAjustarImagens takes the image
     /// base from _arquivoAtual. History is recorded only after success, and never when replaying
@@ -1099,8 +1030,8 @@ public sealed partial class JanelaPrincipal : Window
 
         try
         {
-            await _navegador.ExecuteScriptAsync($"aplicarIdioma({JsonSerializer.Serialize(Textos.IdiomaAtual)}, {JsonSerializer.Serialize(Textos.Obter("TituloPreview"))});");
-            await _navegador.ExecuteScriptAsync($"renderizar({JsonSerializer.Serialize(texto)}, {JsonSerializer.Serialize(nome)});");
+            await AplicarIdiomaPreviewAsync();
+            await _navegador.ExecuteScriptAsync($"renderContent({JsonSerializer.Serialize(texto)}, {JsonSerializer.Serialize(nome)});");
             string? script = ScriptAjustarImagens();
             if (script is not null)
             {
@@ -1108,60 +1039,6 @@ public sealed partial class JanelaPrincipal : Window
             }
 
             _previaDesatualizada = false;
-        }
-        catch (Exception excecao) when (excecao is InvalidOperationException or COMException)
-        {
-            await AvisarAsync(Textos.Formatar("ErroRenderizar", excecao.Message));
-        }
-    }
-
-    /// <summary>
-    /// Renders a reloaded file while trying to keep the scroll position. anotarRolagem receives a
-    /// fresh token from _idDegrau, then restaurarRolagem is awaited for at most
-    /// TempoLimiteRestaurarRolagemMs. Any answer other than true, or a cancellation or
-    /// NotSupportedException, falls back to a plain RenderizarAsync.
-    /// </summary>
-    private async Task RenderizarPreservandoRolagemAsync(string texto, string nome)
-    {
-        if (!_previewPronto || _navegador is null)
-        {
-            return;
-        }
-
-        string degrau = _idDegrau.Next().ToString(System.Globalization.CultureInfo.InvariantCulture);
-        try
-        {
-            await _navegador.ExecuteScriptAsync(
-                $"aplicarIdioma({JsonSerializer.Serialize(Textos.IdiomaAtual)}," +
-                $" {JsonSerializer.Serialize(Textos.Obter("TituloPreview"))});" +
-                $"anotarRolagem('{degrau}')");
-
-            Task<CoreWebView2ExecuteScriptResult> script = _navegador.ExecuteScriptWithResultAsync($"restaurarRolagem({JsonSerializer.Serialize(texto)}, {JsonSerializer.Serialize(nome)})").AsTask();
-            CoreWebView2ExecuteScriptResult resultado = await script.WaitAsync(TimeSpan.FromMilliseconds(ParametrosRecarga.TempoLimiteRestaurarRolagemMs));
-            // The JSON result is unquoted and compared with True case-insensitively, so both true
-            // and "true" count as success.
-            if (resultado.Succeeded && bool.TrueString.Equals(resultado.ResultAsJson?.Trim('"'), StringComparison.OrdinalIgnoreCase))
-            {
-                string? imagens = ScriptAjustarImagens();
-                if (imagens is not null)
-                {
-                    await _navegador.ExecuteScriptAsync(imagens);
-                }
-
-                _previaDesatualizada = false;
-            }
-            else
-            {
-                await RenderizarAsync(texto, nome);
-            }
-        }
-        catch (OperationCanceledException)
-        {
-            await RenderizarAsync(texto, nome);
-        }
-        catch (NotSupportedException)
-        {
-            await RenderizarAsync(texto, nome);
         }
         catch (Exception excecao) when (excecao is InvalidOperationException or COMException)
         {

@@ -258,6 +258,10 @@ public sealed partial class JanelaPrincipal : Window
     private ItemArvore? _itemMenuContexto;
     private TreeViewNode? _noMenuContexto;
     private FileSystemWatcher? _monitorArquivo;
+    /// <summary>
+    /// The preview's CoreWebView2, set by IniciarWebViewsAsync once the core exists.
+    /// </summary>
+    private CoreWebView2? _navegador;
     private readonly DispatcherQueue _filaInterface;
     private readonly DispatcherQueueTimer _temporizadorRecarga;
     private bool _verificandoArquivo;
@@ -582,6 +586,6 @@ public sealed partial class JanelaPrincipal : Window
             return;
         }
 
-        await ExibirArquivoAsync(item.Caminho, historico: true);
+        await ExibirArquivoAsync(item.Caminho, registrarHistorico: true);
     }
 }

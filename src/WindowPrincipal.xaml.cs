@@ -339,40 +339,12 @@ public sealed partial class JanelaPrincipal: Window
   }
 
   /// <summary>
-  /// Mostra um diálogo e aguarda a escolha do usuário.
-  /// </summary>
-  private async Task<ContentDialogResult> MostrarDialogoAsync(string mensagem,
-                                  string? primario,
-                                  string? secundario,
-                                  string? fechar,
-                                  ContentDialogButton padrao)
-  {
-    // One shared dialog serves every message; a null text hides the primary or secondary button,
-    // while the close button is always shown.
-    txbMensagem.Text = mensagem;
-    cmbPrimario.Visibility = primario is null ? Visibility.Collapsed : Visibility.Visible;
-    cmbSecundario.Visibility = secundario is null ? Visibility.Collapsed : Visibility.Visible;
-
-    cmbPrimario.Content = primario;
-    cmbSecundario.Content = secundario;
-    cmbFechar.Content = fechar!;
-
-    // The dialog is attached to the window's XamlRoot, as WinUI 3 desktop dialogs require, and
-    // takes the window's current theme.
-    cmbConfirmacao.XamlRoot = Content.XamlRoot;
-    cmbConfirmacao.RequestedTheme = ((FrameworkElement)Content).ActualTheme;
-    cmbConfirmacao.DefaultButton = padrao;
-
-    return await cmbConfirmacao.ShowAsync();
-  }
-
-  /// <summary>
   /// Mostra um aviso e aguarda o fechamento.
   /// </summary>
   private async Task AvisarAsync(string mensagem)
   {
     // Only the close button is shown, so the result is ignored.
-    await MostrarDialogoAsync(mensagem, null, null, Textos.Obter("Ok"), ContentDialogButton.Close);
+    await ContentDialogAsync(mensagem, null, null, Textos.Obter("Ok"), ContentDialogButton.Close);
   }
 
   /// <summary>
@@ -380,7 +352,7 @@ public sealed partial class JanelaPrincipal: Window
   /// </summary>
   private async Task<bool> PerguntarSimNaoAsync(string mensagem)
   {
-    var escolha = await MostrarDialogoAsync(mensagem, Textos.Obter("Sim"), null,
+    var escolha = await ContentDialogAsync(mensagem, Textos.Obter("Sim"), null,
         Textos.Obter("Nao"), ContentDialogButton.Primary);
 
     // Only the Yes button counts as yes; closing the dialog any other way reads as No.
@@ -392,7 +364,7 @@ public sealed partial class JanelaPrincipal: Window
   /// </summary>
   private async Task<RespostaSalvar> PerguntarSalvarAsync(string mensagem)
   {
-    var escolha = await MostrarDialogoAsync(mensagem,
+    var escolha = await ContentDialogAsync(mensagem,
         Textos.Obter("Salvar"), Textos.Obter("NaoSalvar"), Textos.Obter("Cancelar"),
         ContentDialogButton.Primary);
 
@@ -489,16 +461,6 @@ public sealed partial class JanelaPrincipal: Window
       Voltar();
     else if (mensagem == MensagemNavegarAvancar)
       Avancar();
-  }
-
-  /// <summary>
-  /// Executa um comando do editor e devolve a resposta que ele tenha dado.
-  /// </summary>
-  private async Task<string?> ExecutarNoEditorAsync(string script)
-  {
-    // Scripts issued before the page is ready wait here instead of failing.
-    await _editorPronto.Task;
-    return await wvwEditor.ExecuteScriptAsync(script);
   }
 
   /// <summary>
@@ -800,48 +762,6 @@ public sealed partial class JanelaPrincipal: Window
   {
     if (versao is { } numero)
       await ExecutarComEstadoAsync($"marcarSalvo({Js(numero)})");
-  }
-
-  /// <summary>
-  /// Salva o conteúdo atual em arquivo escolhido pelo usuário.
-  /// </summary>
-  private async Task<bool> SalvarComoAsync(bool atualizarPrevia)
-  {
-    var picker = new FileSavePicker();
-
-    picker.FileTypeChoices.Add(Textos.Obter("TipoMarkdown"), new List<string> { ".md", ".markdown" });
-    picker.FileTypeChoices.Add(Textos.Obter("TipoTexto"), new List<string> { ".txt" });
-    picker.FileTypeChoices.Add(Textos.Obter("TipoTodos"), new List<string> { "." });
-
-    picker.SuggestedFileName = _arquivoAtual is null
-        ? "" : Path.GetFileNameWithoutExtension(_arquivoAtual);
-
-    picker.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
-    // Desktop WinUI 3 pickers must be tied to the window handle before use.
-    InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-
-    var arquivo = await picker.PickSaveFileAsync();
-
-    // A null file means the picker was cancelled; nothing is written.
-    if (arquivo is null)
-      return false;
-
-    var (texto, versao) = await ObterConteudoEditorAsync();
-
-    // A new file is written in the default encoding, not the encoding of the previous content.
-    if (!await GravarArquivoAsync(arquivo.Path, texto, CodificacaoPadrao))
-      return false;
-
-    // The current file changes only after a successful write, so title, Save tooltip and monitor
-    // follow the new path.
-    DefinirArquivoAtual(arquivo.Path);
-    _textoOriginal = texto;
-    await MarcarSalvoAsync(versao);
-
-    if (atualizarPrevia)
-      await AtualizarPreviaAsync();
-
-    return true;
   }
 
   /// <summary>
