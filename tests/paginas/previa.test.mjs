@@ -118,7 +118,7 @@ test('aplicarIdioma puts the texts that AplicarIdiomaPreviewAsync sends into the
     assert.ok(chaves.includes('codigoCopiado'));
 });
 
-test('paste, a link, New and the theme button post their messages to the window', async () => {
+test('paste, a link, a chosen or dropped file, New and the theme button reach the page and the window', async () => {
     const aba = await abrir();
     await aba.evaluate(() => {
         const dados = new DataTransfer();
@@ -128,10 +128,21 @@ test('paste, a link, New and the theme button post their messages to the window'
     assert.equal(await aba.textContent('#content p'), 'colado outro');
     await aba.click('#content a');
     await aba.click('#themeBtn');
+    // A file chosen with the browse button is rendered, and the window is told of it.
+    await aba.setInputFiles('#fileInput', { name: 'dados.json', mimeType: 'application/json', buffer: Buffer.from('{"a":1}') });
+    await aba.waitForFunction(() => document.getElementById('docName').textContent === 'dados.json');
+    assert.equal(await aba.textContent('#content pre code'), '{\n  "a": 1\n}');
+    // A file dropped on the page is rendered; the window opens it through its own Drop handler.
+    await aba.evaluate(() => {
+        const dados = new DataTransfer();
+        dados.items.add(new File(['# Solto'], 'solto.md'));
+        window.dispatchEvent(new DragEvent('drop', { dataTransfer: dados, cancelable: true }));
+    });
+    await aba.waitForFunction(() => document.querySelector('#content h1')?.textContent === 'Solto');
     await aba.click('#newBtn');
     await aba.waitForFunction(() => window.mensagens.includes('tema:dark'));
     const mensagens = await aba.evaluate(() => window.mensagens);
-    assert.deepEqual(mensagens, ['tema:light', 'textoColado:colado [outro](outro.md)', 'abrirLink:outro.md', 'tema:dark', 'novo']);
+    assert.deepEqual(mensagens, ['tema:light', 'textoColado:colado [outro](outro.md)', 'abrirLink:outro.md', 'tema:dark', 'arquivoSolto', 'novo']);
     assert.equal(await aba.isVisible('#dropzone'), true);
     assert.equal(await aba.textContent('#content'), '');
 });
