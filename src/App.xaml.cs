@@ -38,7 +38,7 @@ public partial class App : Application
         // Skip(1) drops the executable path; with no existing file among the arguments, arquivo is
         // null.
         string? arquivo = Environment.GetCommandLineArgs().Skip(1).FirstOrDefault(File.Exists);
-        _janela = new JanelaPrincipal(arquivo);
+        _janela = new JanelaPrincipal(arquivo is null ? null : Path.GetFullPath(arquivo));
         _janela.Activate();
     }
 
