@@ -33,17 +33,17 @@ async function chavesDosTextosDaPrevia() {
         literal ?? new RegExp(`const string ${constante} = "(\\w+)"`).exec(janela)[1]);
 }
 
-test('Markdown is rendered with its table and code, and relative images come from arquivo.local', async () => {
+test('Markdown is rendered with its table and code, and relative and C:\\ images come from arquivo.local', async () => {
     const aba = await abrir();
     const resultado = await aba.evaluate(() => {
-        renderContent('# Notas\n\n| a | b |\n|---|---|\n| 1 | 2 |\n\n```js\nlet x = 1;\n```\n\n![foto](img/foto%201.png)', 'notas.md');
+        renderContent('# Notas\n\n| a | b |\n|---|---|\n| 1 | 2 |\n\n```js\nlet x = 1;\n```\n\n![foto](img/foto%201.png) ![x](C:\\fotos\\x.png)', 'notas.md');
         ajustarImagens('https://arquivo.local/C%3A/docs/');
         return {
             titulo: document.querySelector('#content h1')?.textContent,
             celulas: Array.from(document.querySelectorAll('#content td'), (td) => td.textContent),
             codigo: document.querySelector('#content pre code')?.textContent,
             botaoCopiar: document.querySelectorAll('#content pre .code-copy').length,
-            imagem: document.querySelector('#content img').src,
+            imagens: Array.from(document.querySelectorAll('#content img'), (img) => img.src),
             nome: document.getElementById('docName').textContent,
             dropzoneOculta: document.getElementById('dropzone').hidden,
             papelVisivel: !document.getElementById('paperWrap').hidden,
@@ -54,7 +54,7 @@ test('Markdown is rendered with its table and code, and relative images come fro
         celulas: ['1', '2'],
         codigo: 'let x = 1;\n',
         botaoCopiar: 1,
-        imagem: 'https://arquivo.local/C%3A/docs/img/foto%201.png',
+        imagens: ['https://arquivo.local/C%3A/docs/img/foto%201.png', 'https://arquivo.local/C%3A/fotos/x.png'],
         nome: 'notas.md',
         dropzoneOculta: true,
         papelVisivel: true,
@@ -128,10 +128,11 @@ test('paste, a link, a chosen or dropped file, New and the theme button reach th
     assert.equal(await aba.textContent('#content p'), 'colado outro');
     await aba.click('#content a');
     await aba.click('#themeBtn');
-    // A file chosen with the browse button is rendered, and the window is told of it.
+    // A file chosen with the browse button goes to the window, which shows it if it accepts it.
     await aba.setInputFiles('#fileInput', { name: 'dados.json', mimeType: 'application/json', buffer: Buffer.from('{"a":1}') });
-    await aba.waitForFunction(() => document.getElementById('docName').textContent === 'dados.json');
-    assert.equal(await aba.textContent('#content pre code'), '{\n  "a": 1\n}');
+    await aba.waitForFunction(() => window.mensagens.includes('arquivoSolto'));
+    assert.equal(await aba.textContent('#content p'), 'colado outro');
+    assert.equal(await aba.textContent('#docName'), '');
     // A file dropped on the page is rendered; the window opens it through its own Drop handler.
     await aba.evaluate(() => {
         const dados = new DataTransfer();
