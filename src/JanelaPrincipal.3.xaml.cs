@@ -22,8 +22,8 @@ public sealed partial class JanelaPrincipal : Window
     /// <summary>Modelo de cada nó da árvore: o ícone e o nome do <see cref="ItemArvore"/> guardado no nó.</summary>
     private static DataTemplate CriarModeloItemArvore() => (DataTemplate)XamlReader.Load(
         "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'>" +
-        "<StackPanel>" +
-        "<Image Source='{Binding Content.Icone}'/>" +
+        "<StackPanel Orientation='Horizontal' Spacing='8'>" +
+        "<Image Source='{Binding Content.Icone}' Width='16' Height='16'/>" +
         "<TextBlock Text='{Binding Content.Nome}'/>" +
         "</StackPanel>" +
         "</DataTemplate>");

@@ -67,7 +67,7 @@ public sealed partial class JanelaPrincipal
 
         DefinirArquivoAtual(caminho);
 
-        await wvwPreview.ExecuteScriptAsync(ScriptAjustarImagens());
+        await RenderizarPreviaAsync(texto, Path.GetFileName(caminho));
 
         await CarregarNoEditorAsync(texto, caminho, codificacao);
 

@@ -71,6 +71,9 @@ test('JSON and XML are indented, and what does not parse is shown as its text', 
     assert.equal(await mostrar('{"a":', 'dados.json'), '{"a":');
     assert.equal(await mostrar('<a x="1"><b>t</b><c/></a>', 'dados.xml'), '<a x="1">\n  <b>t</b>\n  <c/>\n</a>');
     assert.equal(await mostrar('<a><b></a>', 'dados.xml'), '<a><b></a>');
+    // The prolog is kept as written: a stylesheet instruction is no declaration, and the DTD stays.
+    assert.equal(await mostrar('<?xml-stylesheet href="a.xsl"?><!DOCTYPE r SYSTEM "r.dtd"><r/>', 'dados.xml'),
+        '<?xml-stylesheet href="a.xsl"?>\n<!DOCTYPE r SYSTEM "r.dtd">\n<r/>');
     // Without a known extension, the content decides.
     assert.equal(await mostrar('[1]', 'Texto colado'), '[\n  1\n]');
     assert.equal(await mostrar('<r/>', ''), '<r/>');
