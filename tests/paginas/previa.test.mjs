@@ -26,7 +26,7 @@ const abrir = () => abrirPagina(navegador.contexto, PAGINA, scripts);
 
 /** The keys of the texts object that AplicarIdiomaPreviewAsync sends, constants resolved. */
 async function chavesDosTextosDaPrevia() {
-    const fonte = await readFile(path.join(raiz, 'src/JanelaPrincipal.3.xaml.cs'), 'utf8');
+    const fonte = await readFile(path.join(raiz, 'src/JanelaPrincipal.Auxiliares.cs'), 'utf8');
     const janela = await readFile(path.join(raiz, 'src/JanelaPrincipal.xaml.cs'), 'utf8');
     const metodo = /AplicarIdiomaPreviewAsync\(\)[\s\S]*?\};/.exec(fonte)[0];
     return Array.from(metodo.matchAll(/\[(?:"(\w+)"|(\w+))\] = /g), ([, literal, constante]) =>
