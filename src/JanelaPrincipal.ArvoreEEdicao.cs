@@ -326,7 +326,7 @@ public sealed partial class JanelaPrincipal: Window
     }
     else
     {
-      colArvore.MinWidth = 50;
+      colArvore.MinWidth = LarguraMinimaArvore;
       // Restores at least the 50-pixel minimum, e.g. a saved width of 0 comes back as 50.
       colArvore.Width = new GridLength(Math.Max(_larguraArvore, colArvore.MinWidth));
     }

@@ -111,7 +111,7 @@ public sealed partial class JanelaPrincipal : Window
         _filaInterface = this.DispatcherQueue;
         // The timer comes from the window's dispatcher queue, so its Tick runs on the UI thread.
         _temporizadorRecarga = _filaInterface.CreateTimer();
-        _temporizadorRecarga.Interval = TimeSpan.FromMilliseconds(300);
+        _temporizadorRecarga.Interval = TimeSpan.FromMilliseconds(IntervaloRecargaMs);
         _temporizadorRecarga.IsRepeating = false;
         _temporizadorRecarga.Tick += this.temporizadorRecarga_Tick;
 
@@ -162,13 +162,13 @@ public sealed partial class JanelaPrincipal : Window
 
         // Dimensiona em DIPs para que a janela tenha tamanho lógico independente da resolução do monitor.
         this.AppWindow.Resize(new Windows.Graphics.SizeInt32(
-            (int)(1100 * escala),
-            (int)(680 * escala)));
+            (int)(LarguraInicial * escala),
+            (int)(AlturaInicial * escala)));
 
         if (this.AppWindow.Presenter is OverlappedPresenter presenter)
         {
-            presenter.PreferredMinimumWidth = (int)(573 * escala);
-            presenter.PreferredMinimumHeight = (int)(276 * escala);
+            presenter.PreferredMinimumWidth = (int)(LarguraMinima * escala);
+            presenter.PreferredMinimumHeight = (int)(AlturaMinima * escala);
         }
     }
 

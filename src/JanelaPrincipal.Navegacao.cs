@@ -395,7 +395,7 @@ public sealed partial class JanelaPrincipal : Window
         catch (Exception excecao) when (excecao is IOException or UnauthorizedAccessException)
         {
             int tentativas = ++_tentativasRecarga;
-            if (tentativas <= 5)
+            if (tentativas <= MaximoTentativasRecarga)
             {
                 AgendarVerificacao();
             }

@@ -73,7 +73,7 @@ public sealed partial class JanelaPrincipal : Window
             // CoreWebView2_WebResourceRequested. Other resource kinds for the same host are not
             // routed to the handler.
             webView.AddWebResourceRequestedFilter(
-                "https://arquivo.local/*",
+                RaizImagens + "*",
                 CoreWebView2WebResourceContext.Image);
             webView.WebResourceRequested += CoreWebView2_WebResourceRequested;
             webView.WebMessageReceived += CoreWebView2_WebMessageReceived;
