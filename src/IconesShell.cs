@@ -52,11 +52,11 @@ internal static class IconesShell
         int tamanho = Math.Max(TamanhoLogico, (int)Math.Round(TamanhoLogico * Escala));   // LargeIcon acompanha o DPI
         // At 16 pixels the small icon is requested; above that the flag is 0, so the Shell returns
         // its large icon, which DrawIconEx then scales to tamanho.
-        uint tamanhoGrande = tamanho <= TamanhoLogico ? NativeMethods.SHGFI_SMALLICON : 0u;
+        uint flagTamanho = tamanho <= TamanhoLogico ? NativeMethods.SHGFI_SMALLICON : 0u;
 
         NativeMethods.SHFILEINFO info = new();
         NativeMethods.SHGetFileInfo(caminho, atributos, ref info, (uint)Marshal.SizeOf<NativeMethods.SHFILEINFO>(),
-            NativeMethods.SHGFI_ICON | tamanhoGrande | flagsExtras);
+            NativeMethods.SHGFI_ICON | flagTamanho | flagsExtras);
         if (info.hIcon == nint.Zero)
             return null;
 

@@ -119,9 +119,9 @@ public sealed partial class JanelaPrincipal
         }
 
         var caminho = destino.Path;
-        // The marker read with the text is passed to MarcarSalvoAsync only after a successful
+        // The version read with the text is passed to MarcarSalvoAsync only after a successful
         // write, so the editor is marked clean at the state that was saved.
-        var (texto, marcador) = await ObterConteudoEditorAsync();
+        var (texto, versao) = await ObterConteudoEditorAsync();
 
         // A gravação segue a codificação detectada na leitura.
         if (!await GravarArquivoAsync(caminho, texto, _codificacaoAtual))
@@ -136,7 +136,7 @@ public sealed partial class JanelaPrincipal
         // The language is recomputed because the chosen extension may differ, for example saving a
         // .md document as .json.
         await ExecutarNoEditorAsync("definirLinguagem(" + Js(LinguagemEditor(caminho)) + ")");
-        await MarcarSalvoAsync(marcador);
+        await MarcarSalvoAsync(versao);
 
         DefinirArquivoAtual(caminho);
         _entradaAtual = new EntradaHistorico(caminho);
@@ -161,24 +161,25 @@ public sealed partial class JanelaPrincipal
         MonitorarArquivo(null);
         RemoverDaArvore(caminho);
 
-        // Paths are compared case-insensitively. eraAtual additionally requires unsaved edits.
-        var era_atual = string.Equals(caminho, _arquivoAtual, StringComparison.OrdinalIgnoreCase);
-        var eraAtual = era_atual && _editorModificado;
+        // Paths are compared case-insensitively. eraAtualModificado additionally requires unsaved
+        // edits.
+        var eraAtual = string.Equals(caminho, _arquivoAtual, StringComparison.OrdinalIgnoreCase);
+        var eraAtualModificado = eraAtual && _editorModificado;
 
         await AvisarAsync(
             Textos.Formatar("ArquivoExcluido", Path.GetFileName(caminho), caminho)
-            + (eraAtual ? "\n\n" + Textos.Obter("ArquivoExcluidoAlteracoes") : string.Empty));
+            + (eraAtualModificado ? "\n\n" + Textos.Obter("ArquivoExcluidoAlteracoes") : string.Empty));
 
         // The notice is awaited, and meanwhile another file may have become current, so the check
         // repeats against _arquivoAtual after the dialog.
-        if (!(era_atual && string.Equals(caminho, _arquivoAtual, StringComparison.OrdinalIgnoreCase)))
+        if (!(eraAtual && string.Equals(caminho, _arquivoAtual, StringComparison.OrdinalIgnoreCase)))
         {
             return;
         }
 
         // The edit flag is read again after the dialog; with edits still pending, the text stays
         // as an unsaved document.
-        if (eraAtual && _editorModificado)
+        if (eraAtualModificado && _editorModificado)
         {
             // Mantém o conteúdo em edição; só o elo com o disco se perde.
             DefinirArquivoAtual(null);

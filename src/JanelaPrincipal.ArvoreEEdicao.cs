@@ -267,7 +267,7 @@ public sealed partial class JanelaPrincipal: Window
     // The target is compared without a trailing separator, so "C:\docs\" and "C:\docs" match the
     // same node.
     var alvo = Path.TrimEndingDirectorySeparator(Path.GetFullPath(caminho));
-    var naoEncontrados = new List<TreeViewNode>();
+    var encontrados = new List<TreeViewNode>();
     var pilha = new Stack<TreeViewNode>(trvPastas.RootNodes);
 
     while (pilha.Count > 0)
@@ -280,7 +280,7 @@ public sealed partial class JanelaPrincipal: Window
       if (string.Equals(Path.TrimEndingDirectorySeparator(item.Caminho), alvo,
                         StringComparison.OrdinalIgnoreCase))
       {
-        naoEncontrados.Add(no);
+        encontrados.Add(no);
       }
       else if (!item.EhArquivo)
       {
@@ -295,7 +295,7 @@ public sealed partial class JanelaPrincipal: Window
       }
     }
 
-    return naoEncontrados;
+    return encontrados;
   }
 
   /// <summary>

@@ -73,8 +73,8 @@ public sealed partial class JanelaPrincipal : Window
     private readonly SemaphoreSlim _filaDialogos = new(1, 1);
 
     /// <summary>
-    /// Nothing here completes this source, so anything awaiting its Task waits until a result is
-    /// set.
+    /// Completed with true by Editor_WebMessageReceived when the editor page posts that it is ready,
+    /// and with false by IniciarWebViewsAsync when the WebView2s can't start; editor scripts await it.
     /// </summary>
     private readonly TaskCompletionSource<bool> _editorPronto = new();
 
