@@ -20,6 +20,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
+using Microsoft.Web.WebView2.Core;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using WinRT.Interop;
@@ -408,7 +409,7 @@ public sealed partial class JanelaPrincipal: Window
   /// <summary>
   /// Configura a segurança do editor e tira as partes do navegador que não são usadas.
   /// </summary>
-  private void InicializarEditor(Microsoft.Web.WebView2.Core.CoreWebView2 editor)
+  private void InicializarEditor(CoreWebView2 editor)
   {
     ConfigurarSeguranca(editor.Settings);
 
@@ -418,7 +419,6 @@ public sealed partial class JanelaPrincipal: Window
 
     // O que é usado no modo edição vem de wwwroot dentro do aplicativo, sem servidor local.
     editor.SetVirtualHostNameToFolderMapping(HostPreview, PastaWwwroot(),
-                                             Microsoft.Web.WebView2.Core.
                                              CoreWebView2HostResourceAccessKind.Allow);
 
     editor.WebMessageReceived += Editor_WebMessageReceived;
@@ -433,9 +433,8 @@ public sealed partial class JanelaPrincipal: Window
   /// <summary>
   /// Responde às mensagens que vêm do editor.
   /// </summary>
-  private void Editor_WebMessageReceived(Microsoft.Web.WebView2.Core.CoreWebView2 sender,
-                                         Microsoft.Web.WebView2.Core.
-                                           CoreWebView2WebMessageReceivedEventArgs e)
+  private void Editor_WebMessageReceived(CoreWebView2 sender,
+                                         CoreWebView2WebMessageReceivedEventArgs e)
   {
     // Messages are accepted only from pages whose address begins with the editor page.
     if (!e.Source.StartsWith(PaginaEditor, StringComparison.OrdinalIgnoreCase))
@@ -576,7 +575,7 @@ public sealed partial class JanelaPrincipal: Window
   /// <summary>
   /// Leva um texto para o editor e passa a comparar com ele para saber o que falta salvar.
   /// </summary>
-  private async Task CarregarNoEditorAsync(string texto, string? caminho, Encoding codificacao)
+  private async Task CarregarNoEditorAsync(string texto, string? caminho, Encoding? codificacao)
   {
     // Sets the new baseline and resets the flags before the script runs, so the buttons match the
     // new text at once; the editor's reply then overwrites the state.
@@ -627,7 +626,7 @@ public sealed partial class JanelaPrincipal: Window
     // The null check covers the event arriving while `sgmModo` is not yet assigned; index 1 is
     // edit mode.
     if (sgmModo is not null)
-      Disparar(AlternarModoAsync(sgmModo!.SelectedIndex == 1));
+      Disparar(AlternarModoAsync(sgmModo.SelectedIndex == 1));
   }
 
   /// <summary>
@@ -643,7 +642,7 @@ public sealed partial class JanelaPrincipal: Window
     _modoEdicao = editar;
 
     if (sgmModo.SelectedIndex != (editar ? 1 : 0))
-      sgmModo!.SelectedIndex = editar ? 1 : 0;
+      sgmModo.SelectedIndex = editar ? 1 : 0;
 
     var visEdicao = editar ? Visibility.Visible : Visibility.Collapsed;
 

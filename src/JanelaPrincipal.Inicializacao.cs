@@ -189,8 +189,7 @@ public sealed partial class JanelaPrincipal : Window
 
     private async Task FecharAposConfirmarAsync()
     {
-        var descartar = await this.ConfirmarDescarteAsync();
-        if (!descartar)
+        if (!await this.ConfirmarDescarteAsync())
         {
             return;
         }

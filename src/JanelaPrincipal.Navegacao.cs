@@ -394,8 +394,7 @@ public sealed partial class JanelaPrincipal : Window
         }
         catch (Exception excecao) when (excecao is IOException or UnauthorizedAccessException)
         {
-            int tentativas = ++_tentativasRecarga;
-            if (tentativas <= MaximoTentativasRecarga)
+            if (++_tentativasRecarga <= MaximoTentativasRecarga)
             {
                 AgendarVerificacao();
             }
@@ -629,7 +628,7 @@ public sealed partial class JanelaPrincipal : Window
     /// <summary>
     /// A null base is serialized as the JavaScript literal null.
     /// </summary>
-    private string? ScriptAjustarImagens()
+    private string ScriptAjustarImagens()
     {
         return $"ajustarImagens({JsonSerializer.Serialize(BaseImagens())});";
     }
@@ -1032,11 +1031,7 @@ public sealed partial class JanelaPrincipal : Window
         {
             await AplicarIdiomaPreviewAsync();
             await _navegador.ExecuteScriptAsync($"renderContent({JsonSerializer.Serialize(texto)}, {JsonSerializer.Serialize(nome)});");
-            string? script = ScriptAjustarImagens();
-            if (script is not null)
-            {
-                await _navegador.ExecuteScriptAsync(script);
-            }
+            await _navegador.ExecuteScriptAsync(ScriptAjustarImagens());
 
             _previaDesatualizada = false;
         }
@@ -1054,20 +1049,10 @@ public sealed partial class JanelaPrincipal : Window
     /// </summary>
     private static async Task<(string Texto, Encoding Codificacao)> LerArquivoAsync(string caminho)
     {
-        FileStream fluxo = new(caminho, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 4096, FileOptions.SequentialScan | FileOptions.Asynchronous);
-        try
-        {
-            using StreamReader leitor = new(fluxo, CodificacaoPadrao, detectEncodingFromByteOrderMarks: true);
-            string texto = await leitor.ReadToEndAsync();
-            return (texto, leitor.CurrentEncoding);
-        }
-        finally
-        {
-            if (fluxo is not null)
-            {
-                await fluxo.DisposeAsync();
-            }
-        }
+        await using FileStream fluxo = new(caminho, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete, 4096, FileOptions.SequentialScan | FileOptions.Asynchronous);
+        using StreamReader leitor = new(fluxo, CodificacaoPadrao, detectEncodingFromByteOrderMarks: true);
+        string texto = await leitor.ReadToEndAsync();
+        return (texto, leitor.CurrentEncoding);
     }
 
     /// <summary>
